@@ -111,6 +111,60 @@ namespace SelbeFen
         }
 
         /// <summary>
+        /// Adds a row for each device that has appeared and removes the rows of those that are
+        /// gone; force re-reads every row. With auto_select an added row is selected, and with
+        /// Auto Program as well, that device is programmed with its file unless a job runs.
+        /// </summary>
+        private void refreshList(bool auto_select, bool force)
+        {
+            List<uint> locations = BootloaderUsb.listDevices();
+            for (int i = listDevices.Items.Count - 1; i >= 0; --i)
+            {
+                if (!locations.Remove(locationFromString(listDevices.Items[i].Text)))
+                {
+                    listDevices.Items.RemoveAt(i);
+                }
+                else if (force)
+                {
+                    refreshListItem(listDevices.Items, i, true);
+                }
+            }
+            foreach (uint location in locations)
+            {
+                ListViewItem item = listDevices.Items.Add(UsbLocation.getBus(location) + ":" + UsbLocation.getAddress(location));
+                refreshListItem(listDevices.Items, item.Index, true);
+                if (auto_select)
+                {
+                    item.Selected = true;
+                    if (cbAutoProgram.Checked && lblFileName.Text.Length > 0 && !device_thread_.threadRunning())
+                    {
+                        btnProgram_Click(this, EventArgs.Empty);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Fills the Boot, App, Id String and CRC32 columns of a row from its device; a row
+        /// already filled is left as it is unless force.
+        /// </summary>
+        private void refreshListItem(ListView.ListViewItemCollection items, int index, bool force)
+        {
+            string[] row = (force || items[index].SubItems.Count < 5) ? BootloaderUsb.readRow(locationFromString(items[index].Text)) : null;
+            for (int i = 0; row != null && i < row.Length; ++i)
+            {
+                if (items[index].SubItems.Count > i + 1)
+                {
+                    items[index].SubItems[i + 1].Text = row[i];
+                }
+                else
+                {
+                    items[index].SubItems.Add(row[i]);
+                }
+            }
+        }
+
+        /// <summary>
         /// Restores the file last chosen for this device's Id String, so switching between devices
         /// keeps each one's image.
         /// </summary>
