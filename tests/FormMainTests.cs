@@ -112,13 +112,13 @@ namespace SelbeFen.Tests
             return Path.Combine(dir_, name);
         }
 
-        private static byte[] app = Encoding.ASCII.GetBytes("123456789 application");
+        private static readonly byte[] app_ = Encoding.ASCII.GetBytes("123456789 application");
 
         [Fact]
         public void erasesInternalFlash()
         {
             open("1:2 boot erase board\n");
-            select("1:2", hex("app.hex", app));
+            select("1:2", hex("app.hex", app_));
             Assert.Equal("Success", click("btnProgram"));
             Assert.Equal("Yes", column("1:2", 2));
             Assert.Equal("Success", click("btnErase"));
@@ -129,7 +129,7 @@ namespace SelbeFen.Tests
         public void programsInternalFlashAndAutoRunsApp()
         {
             open("1:2 boot program board\n");
-            select("1:2", hex("app.hex", app));
+            select("1:2", hex("app.hex", app_));
             Assert.Equal("Success", click("btnProgram"));
             Assert.Equal("Yes", column("1:2", 2));
             // A blank image leaves no app to run after it.
@@ -142,7 +142,7 @@ namespace SelbeFen.Tests
         {
             open("1:2 boot run board\n");
             find<CheckBox>("cbAutoRunApp").Checked = false;
-            select("1:2", hex("app.hex", app));
+            select("1:2", hex("app.hex", app_));
             Assert.Equal("Success", click("btnProgram"));
             Assert.Equal("Success", click("btnRunApp"));
         }
@@ -172,7 +172,7 @@ namespace SelbeFen.Tests
             using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
                 archive.CreateEntryFromFile(hex("notes.txt", new byte[] { 0 }), "notes.txt");
-                archive.CreateEntryFromFile(hex("image.hex", app), "image.hex");
+                archive.CreateEntryFromFile(hex("image.hex", app_), "image.hex");
             }
             select("2:5", zip);
             Assert.Equal("Success", click("btnProgram"));
@@ -202,7 +202,7 @@ namespace SelbeFen.Tests
             Assert.Equal("Failed to program device...", click("btnProgram"));
             Assert.Equal("Failed to run app...", click("btnRunApp"));
 
-            select("1:3", hex("prom.mcs", app));
+            select("1:3", hex("prom.mcs", app_));
             Assert.Equal("Success", click("btnProgram"));
             find<Label>("lblFileName").Text = hex("other.mcs", Encoding.ASCII.GetBytes("123456789 applicatioN"));
             Assert.Equal("Failed to verify device...", click("btnVerify"));
@@ -236,7 +236,7 @@ namespace SelbeFen.Tests
 
             row("2:5").Selected = false;
             find<CheckBox>("cbAutoProgram").Checked = true;
-            choose(hex("app.hex", app));
+            choose(hex("app.hex", app_));
             File.AppendAllText(Path.Combine(dir_, "boards.txt"), "3:7 boot plugged board\n");
             pump(() => row("3:7") != null && row("3:7").Selected && find<Button>("btnErase").Enabled);
             Assert.Equal("Success", find<TextBox>("txtStatus").Text);
