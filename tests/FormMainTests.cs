@@ -59,14 +59,19 @@ namespace SelbeFen.Tests
         }
 
         /// <summary>
-        /// Clicks an enabled button and returns the status once the buttons are enabled again.
+        /// Clicks an enabled button and returns the job's last status once the buttons are
+        /// enabled again; the tick that enables them may still show the status before it.
         /// </summary>
         private string click(string button)
         {
             Assert.True(find<Button>(button).Enabled, button);
             find<Button>(button).PerformClick();
-            pump(() => find<Button>("btnErase").Enabled);
+            pump(() => find<Button>("btnErase").Enabled && finished());
             return find<TextBox>("txtStatus").Text;
+        }
+        private bool finished()
+        {
+            return find<TextBox>("txtStatus").Text == "Success" || find<TextBox>("txtStatus").Text.StartsWith("Failed");
         }
 
         /// <summary>
@@ -187,7 +192,7 @@ namespace SelbeFen.Tests
             find<Button>("btnProgram").PerformClick();
             pump(() => find<TextBox>("txtStatus").Text == "Programming..." && find<ProgressBar>("progressBar1").Value > 0);
             find<Button>("btnStop").PerformClick();
-            pump(() => find<Button>("btnErase").Enabled);
+            pump(() => find<Button>("btnErase").Enabled && finished());
             Assert.Equal("Failed to program device...", find<TextBox>("txtStatus").Text);
             Assert.NotEqual("Yes", column("1:3", 2));
         }
@@ -238,7 +243,7 @@ namespace SelbeFen.Tests
             find<CheckBox>("cbAutoProgram").Checked = true;
             choose(hex("app.hex", app_));
             File.AppendAllText(Path.Combine(dir_, "boards.txt"), "3:7 boot plugged board\n");
-            pump(() => row("3:7") != null && row("3:7").Selected && find<Button>("btnErase").Enabled);
+            pump(() => row("3:7") != null && row("3:7").Selected && find<Button>("btnErase").Enabled && finished());
             Assert.Equal("Success", find<TextBox>("txtStatus").Text);
             Assert.Equal("Yes", column("3:7", 2));
 
