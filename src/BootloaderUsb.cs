@@ -40,12 +40,7 @@ namespace SelbeFen
         /// </summary>
         public static List<uint> listDevices()
         {
-            List<uint> locations = new List<uint>();
-            foreach (string kind in new string[] { "boot", "prom", "display" })
-            {
-                locations.AddRange(UsbDevice.listDevices(kind));
-            }
-            return locations;
+            return UsbDevice.listDevices("boot", "prom", "display");
         }
 
         /// <summary>

@@ -56,9 +56,9 @@ namespace SelbeFen
             return boards;
         }
 
-        public static List<uint> listDevices(string kind)
+        public static List<uint> listDevices(params string[] kinds)
         {
-            return readBoards().Where(board => board.Item2 == kind).Select(board => board.Item1).ToList();
+            return readBoards().Where(board => kinds.Contains(board.Item2)).Select(board => board.Item1).ToList();
         }
 
         /// <summary>
