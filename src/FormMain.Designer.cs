@@ -23,7 +23,7 @@ namespace SelbeFen
                     }
                     finally
                     {
-                        ((System.IDisposable)device_thread_).Dispose();
+                        device_thread_.Dispose();
                     }
                 }
             }
