@@ -47,10 +47,10 @@ namespace SelbeFen
             else if (device_thread_.getJustFinished())
             {
                 progressBar1.Value = (int)device_thread_.getProgress();
-                uint val = device_thread_.getLocation();
+                uint location = device_thread_.getLocation();
                 // Rebuilds the "bus:address" text used in the first column so the finished
                 // device's row can be found again by string match.
-                string loc_str = UsbLocation.getBus(val) + ":" + UsbLocation.getAddress(val);
+                string loc_str = UsbLocation.getBus(location) + ":" + UsbLocation.getAddress(location);
                 for (int i = 0; i < listDevices.Items.Count; ++i)
                 {
                     if (listDevices.Items[i].Text == loc_str)
