@@ -437,9 +437,9 @@ namespace SelbeFen
             /// </summary>
             public bool getJustFinished()
             {
-                bool is_true = just_finished_;
+                bool just_finished = just_finished_;
                 just_finished_ = false;
-                return is_true;
+                return just_finished;
             }
             /// <summary>
             /// Status from the UI is ignored while a job runs so it cannot overwrite the worker's
